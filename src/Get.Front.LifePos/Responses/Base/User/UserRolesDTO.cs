@@ -1,0 +1,10 @@
+using Newtonsoft.Json;
+using System.Collections.Generic;
+
+namespace Get.Front.LifePosPlugin.DTO;
+
+public class UserRolesDTO
+{
+    [JsonProperty("items")]
+    public List<ItemDTO> Items { get; set; }
+}

@@ -1,0 +1,10 @@
+using Newtonsoft.Json;
+
+namespace Get.Front.LifePosPlugin.DTO
+{
+    public class WorkplaceItem : ItemDTO
+    {
+        [JsonProperty("workplace_type")]
+        public string WorkplaceType { get; set; }
+    }
+}
