@@ -142,7 +142,7 @@ namespace Get.Front.LifePosPlugin
                         return;
                     }
 
-                    var requestBody = new List<PatchRequestDto>
+                    var patchRequestBody = new List<PatchRequestDto>
                         {
                             new()
                             {
@@ -151,7 +151,7 @@ namespace Get.Front.LifePosPlugin
                                 Value = currentOutlet.Guid
                             }
                         };
-                    var isOrderChange = ApiClient.Instance.ChangeSaleCourier(deliveryOrder.Id.ToString(), requestBody)
+                    var isOrderChange = ApiClient.Instance.ChangeSaleCourier(deliveryOrder.Id.ToString(), patchRequestBody)
                         .Result;
                     if (isOrderChange)
                     {
