@@ -42,6 +42,7 @@ namespace Get.Front.LifePosPlugin
             "AutorizationData.json");
 
         private static RegistrationWPF Dialog { get; set; }
+        private readonly object _paidOrdersCheckLock = new();
 
         private readonly SerializableCache<string, string> _sentDeliveryOrdersCache = new(
             Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), "SentDeliveryOrdersCache.json"));
@@ -71,7 +72,7 @@ namespace Get.Front.LifePosPlugin
                     .Subscribe(d => OnDeliveryOrderRefund(d.Entity)));
                 _subscriptions = subscriptions;
 
-                OrderCheckTimer.SetTimer(new Timer(obj => CheckOrderForPaid()));
+                OrderCheckTimer.SetTimer(new Timer(obj => { lock (_paidOrdersCheckLock) CheckOrderForPaid(); }));
                 OrderCheckTimer.StartTimer(0, Settings.Default.PaidOrdersCheckTimeout * 1000);
 
                 GetPaymentsTypes();
