@@ -29,8 +29,8 @@ public class LifePosServer : IDisposable
     private readonly string _organizationId;
     private readonly HashSet<string> _tokens = new();
     private readonly Dictionary<string, List<JsonObject>> _items = Collections.ToDictionary(c => c, _ => new List<JsonObject>());
-    private readonly HashSet<string> _archived = new();
-    private readonly Dictionary<string, List<JsonObject>> _moneyDocs = new();
+    private readonly HashSet<JsonObject> _archived = new();
+    private readonly Dictionary<JsonObject, List<JsonObject>> _moneyDocs = new();
     private readonly List<JsonObject> _refunds = new();
     private readonly List<JsonObject> _activationRequests = new();
 
@@ -65,7 +65,7 @@ public class LifePosServer : IDisposable
     public void Archive(string collection, string guid)
     {
         lock (_gate)
-            _archived.Add(collection + "/" + Find(collection, guid)["guid"]);
+            _archived.Add(Find(collection, guid));
     }
 
     // What the courier's phone app does: takes the money (in kopecks) and ends the sale with the status
@@ -76,7 +76,7 @@ public class LifePosServer : IDisposable
         {
             var sale = Find("deals/sales", saleGuid);
             sale["status"] = closed ? "Closed" : "Paid";
-            MoneyDocs(saleGuid).Add(new JsonObject
+            MoneyDocs(sale).Add(new JsonObject
             {
                 ["guid"] = Guid.NewGuid().ToString(),
                 ["sum_by_cash"] = Sum(cashKopecks),
@@ -158,7 +158,7 @@ public class LifePosServer : IDisposable
             case ("GET", "") when Archivable.Contains(collection) || collection == "deals/sales":
                 return (200, item.DeepClone());
             case ("POST", ":unarchive") when Archivable.Contains(collection):
-                _archived.Remove(collection + "/" + item["guid"]);
+                _archived.Remove(item);
                 return (200, item.DeepClone());
             case ("POST", ":generate-activation-code") when collection == "workplaces":
                 var activation = JsonNode.Parse(body).AsObject();
@@ -178,7 +178,7 @@ public class LifePosServer : IDisposable
             case ("PATCH", ""):
                 return Patch(item, JsonNode.Parse(body).AsArray());
             case ("GET", "/docs/money"):
-                return (200, new JsonObject { ["items"] = new JsonArray(MoneyDocs(guid).Select(d => d.DeepClone()).ToArray()) });
+                return (200, new JsonObject { ["items"] = new JsonArray(MoneyDocs(item).Select(d => d.DeepClone()).ToArray()) });
             case ("POST", "/docs/money/refunds"):
                 var refund = JsonNode.Parse(body).AsObject();
                 refund["guid"] ??= Guid.NewGuid().ToString();
@@ -223,7 +223,7 @@ public class LifePosServer : IDisposable
 
     private JsonObject Page(string collection, string pageToken)
     {
-        var visible = _items[collection].Where(i => !_archived.Contains(collection + "/" + i["guid"])).ToList();
+        var visible = _items[collection].Where(i => !_archived.Contains(i)).ToList();
         var start = string.IsNullOrEmpty(pageToken) ? 0 : int.Parse(pageToken);
         var next = start + PageSize < visible.Count ? (start + PageSize).ToString() : null;
         return new JsonObject
@@ -236,11 +236,10 @@ public class LifePosServer : IDisposable
     private JsonObject Find(string collection, string guid) =>
         _items[collection].FirstOrDefault(i => string.Equals((string)i["guid"], guid, StringComparison.OrdinalIgnoreCase));
 
-    private List<JsonObject> MoneyDocs(string saleGuid)
+    private List<JsonObject> MoneyDocs(JsonObject sale)
     {
-        var key = saleGuid.ToLowerInvariant();
-        if (!_moneyDocs.TryGetValue(key, out var docs))
-            _moneyDocs[key] = docs = new List<JsonObject>();
+        if (!_moneyDocs.TryGetValue(sale, out var docs))
+            _moneyDocs[sale] = docs = new List<JsonObject>();
         return docs;
     }
 
