@@ -484,10 +484,10 @@ namespace Get.Front.LifePosPlugin
                                 updatedEditSession.ChangePaymentItemSum(fiscalCardSum.Value + sumToBePaid, default, default,
                                     updatedOrder.Payments.First(p => p.Type.Id == nonFiscalCardPaymentFromIiko.Id), updatedOrder);
                             }
-
-                            PluginContext.Operations.SubmitChanges(authorizationCredential, updatedEditSession);
-                            PluginContext.Operations.PayOrder(authorizationCredential, updatedOrder);
                         }
+
+                        PluginContext.Operations.SubmitChanges(authorizationCredential, updatedEditSession);
+                        PluginContext.Operations.PayOrder(authorizationCredential, updatedOrder);
                     }
 
                     PluginContext.Operations.AddNotificationMessage(

@@ -114,22 +114,23 @@ public class PluginRulesTests
     }
 
     [Theory]
-    [InlineData(false, true, "Наличные", 560, "Карта", 400)]
-    [InlineData(false, false, "Наличные", 500, "Карта", 460)]
-    [InlineData(true, true, "Наличные б/ч", 560, "Карта б/ч", 400)]
-    [InlineData(true, false, "Наличные б/ч", 500, "Карта б/ч", 460)]
+    [InlineData(false, true, 50000, 40000, "Наличные 560, Карта 400")]
+    [InlineData(false, false, 50000, 40000, "Наличные 500, Карта 460")]
+    [InlineData(true, true, 50000, 40000, "Наличные б/ч 560, Карта б/ч 400")]
+    [InlineData(true, false, 50000, 40000, "Наличные б/ч 500, Карта б/ч 460")]
+    [InlineData(true, true, 0, 96000, "Карта б/ч 960")]
     public void Payment_TakesFiscalTypesForPaidAndNonFiscalForClosed_AndSettlesTheDifferenceByPayExtraInCash(
-        bool closed, bool payExtraInCash, string cashType, int cash, string cardType, int card)
+        bool closed, bool payExtraInCash, int cashKopecks, int cardKopecks, string payments)
     {
         using var shop = new Shop();
         Properties.Settings.Default.PayExtraInCash = payExtraInCash;
         shop.Start();
         var order = shop.SendPizzas();
 
-        shop.LifePos.PaySale(order.Id.ToString(), 50000, 40000, closed);
+        shop.LifePos.PaySale(order.Id.ToString(), cashKopecks, cardKopecks, closed);
 
         Assert.True(Shop.WaitFor(() => order.IsPaid));
-        Assert.Equal(new[] { (cashType, (decimal)cash), (cardType, card) }, order.Payments.Select(p => (p.Type.Name, p.Sum)));
+        Assert.Equal(payments, string.Join(", ", order.Payments.Select(p => $"{p.Type.Name} {p.Sum:0.##}")));
     }
 
     [Fact]
