@@ -130,7 +130,7 @@ public class PluginRulesTests
         shop.LifePos.PaySale(order.Id.ToString(), cashKopecks, cardKopecks, closed);
 
         Assert.True(Shop.WaitFor(() => order.IsPaid));
-        Assert.Equal(payments, string.Join(", ", order.Payments.Select(p => $"{p.Type.Name} {p.Sum:0.##}")));
+        Assert.Equal(payments, string.Join(", ", order.Payments.Select(p => $"{p.Type.Name} {p.Sum}")));
     }
 
     [Fact]
