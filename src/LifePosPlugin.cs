@@ -72,7 +72,11 @@ namespace Get.Front.LifePosPlugin
                     .Subscribe(d => OnDeliveryOrderRefund(d.Entity)));
                 _subscriptions = subscriptions;
 
-                OrderCheckTimer.SetTimer(new Timer(obj => { lock (_paidOrdersCheckLock) CheckOrderForPaid(); }));
+                OrderCheckTimer.SetTimer(new Timer(obj =>
+                {
+                    try { lock (_paidOrdersCheckLock) CheckOrderForPaid(); }
+                    catch (Exception e) { PluginContext.Log.Error("Get error in CheckOrderForPaid " + e.Message + Environment.NewLine + e.StackTrace); }
+                }));
                 OrderCheckTimer.StartTimer(0, Settings.Default.PaidOrdersCheckTimeout * 1000);
 
                 GetPaymentsTypes();
@@ -170,6 +174,7 @@ namespace Get.Front.LifePosPlugin
                 foreach (var orderItem in deliveryOrder.Items.Where(i => !i.Deleted))
                 {
                     var item = orderItem as IOrderProductItem; // Если это блюдо
+                    if (item == null) continue;
                     NomenclatureItem nomenclatureItem;
                     if (_globalNomenclatureItems != null && _globalNomenclatureItems.Any(i => i.Guid == item.Product.Id.ToString()))
                     {
@@ -368,7 +373,7 @@ namespace Get.Front.LifePosPlugin
                     var orderFromIikoApi = ApiClient.Instance.GetSalePaymentItems(orderGuid).Result;
                     var fiscalCardSum = orderFromIikoApi.SumByCard?.Value / salePriceMultiplyer;
                     var fiscalCashSum = orderFromIikoApi.SumByCash?.Value / salePriceMultiplyer;
-                    var authorizationCredential = PluginContext.Operations.AuthenticateByPin("<PIN>");
+                    var authorizationCredential = PluginContext.Operations.AuthenticateByPin(Settings.Default.UserPin);
                     var editSession = PluginContext.Operations.CreateEditSession();
                     if (!isClosed)
                     {
@@ -397,9 +402,9 @@ namespace Get.Front.LifePosPlugin
                         PluginContext.Log.Info($"currentDeliverySum {currentDeliverySum}!");
                         var totalSumFromApi = Convert.ToDecimal(orderFromIikoApi.TotalSum.Value) / 100;
                         PluginContext.Log.Info($"totalSumFromApi {totalSumFromApi}!");
-                        if (currentDeliverySum != totalSumFromApi)
+                        if (currentDeliverySum != updatedOrder.Payments.Sum(p => p.Sum))
                         {
-                            var sumToBePaid = currentDeliverySum - totalSumFromApi;
+                            var sumToBePaid = currentDeliverySum - updatedOrder.Payments.Sum(p => p.Sum);
                             PluginContext.Log.Info($"sumToBePaid {sumToBePaid}!");
                             if (fiscalCardSum > 0 && fiscalCashSum > 0)
                             {
@@ -414,7 +419,7 @@ namespace Get.Front.LifePosPlugin
                                         updatedOrder.Payments.First(p => p.Type.Id == fiscalCardPaymentFromIiko.Id), updatedOrder);
                                 }
                             }
-                            else if (fiscalCashSum.Value > 0)
+                            else if (fiscalCashSum > 0)
                             {
                                 updatedEditSession.ChangePaymentItemSum(fiscalCashSum.Value + sumToBePaid, default, default,
                                     updatedOrder.Payments.FirstOrDefault(p => p.Type.Id == fiscalCashPaymentFromIiko.Id), updatedOrder);
@@ -457,9 +462,9 @@ namespace Get.Front.LifePosPlugin
                         PluginContext.Log.Info($"currentDeliverySum {currentDeliverySum}!");
                         var totalSumFromApi = Convert.ToDecimal(orderFromIikoApi.TotalSum.Value) / 100;
                         PluginContext.Log.Info($"totalSumFromApi {totalSumFromApi}!");
-                        if (currentDeliverySum != totalSumFromApi)
+                        if (currentDeliverySum != updatedOrder.Payments.Sum(p => p.Sum))
                         {
-                            var sumToBePaid = currentDeliverySum - totalSumFromApi;
+                            var sumToBePaid = currentDeliverySum - updatedOrder.Payments.Sum(p => p.Sum);
                             PluginContext.Log.Info($"sumToBePaid {sumToBePaid}!");
                             if (fiscalCardSum > 0 && fiscalCashSum > 0)
                             {
@@ -474,7 +479,7 @@ namespace Get.Front.LifePosPlugin
                                         updatedOrder.Payments.First(p => p.Type.Id == nonFiscalCardPaymentFromIiko.Id), updatedOrder);
                                 }
                             }
-                            else if (fiscalCashSum.Value > 0)
+                            else if (fiscalCashSum > 0)
                             {
                                 updatedEditSession.ChangePaymentItemSum(fiscalCashSum.Value + sumToBePaid, default, default,
                                     updatedOrder.Payments.FirstOrDefault(p => p.Type.Id == nonFiscalCashPaymentFromIiko.Id), updatedOrder);
@@ -677,12 +682,12 @@ namespace Get.Front.LifePosPlugin
                 var deliveryOrderNumber = deliveryOrder.Number.ToString();
                 if (_paidDeliveryOrdersCache.TryGetById(deliveryOrderNumber, out var deliveryPaymentsCache))
                 {
-                    var sumByCash =
+                    decimal? sumByCash =
                         JsonConvert.DeserializeObject<SaleItem>(deliveryPaymentsCache.DeliveryPayments)?.SumByCash
-                        ?.Value;
-                    var sumByCard =
+                        ?.Value ?? 0;
+                    decimal? sumByCard =
                         JsonConvert.DeserializeObject<SaleItem>(deliveryPaymentsCache.DeliveryPayments)?.SumByCard
-                        ?.Value;
+                        ?.Value ?? 0;
                     PluginContext.Log.Info($"Cash sum for refund {sumByCash.Value}");
                     PluginContext.Log.Info($"Card sum for refund {sumByCard.Value}");
                     var requestBody = new RefundSaleItemDTO

@@ -69,8 +69,8 @@ public class LifePosServer : IDisposable
     }
 
     // What the courier's phone app does: takes the money (in kopecks) and ends the sale with the status
-    // "Paid", or "Closed" when the courier closes it so; a money document is added.
-    public void PaySale(string saleGuid, int cashKopecks, int cardKopecks, bool closed = false)
+    // "Paid", or "Closed" when the courier closes it so; a money document is added, without the sum of a kind not taken (null).
+    public void PaySale(string saleGuid, int? cashKopecks, int? cardKopecks, bool closed = false)
     {
         lock (_gate)
         {
@@ -81,7 +81,7 @@ public class LifePosServer : IDisposable
                 ["guid"] = Guid.NewGuid().ToString(),
                 ["sum_by_cash"] = Sum(cashKopecks),
                 ["sum_by_card"] = Sum(cardKopecks),
-                ["total_sum"] = Sum(cashKopecks + cardKopecks)
+                ["total_sum"] = Sum((cashKopecks ?? 0) + (cardKopecks ?? 0))
             });
         }
     }
@@ -249,7 +249,7 @@ public class LifePosServer : IDisposable
             return items.Select(i => (JsonObject)i.DeepClone()).ToList();
     }
 
-    private static JsonObject Sum(int kopecks) => new() { ["value"] = kopecks, ["currency"] = "RUB" };
+    private static JsonObject Sum(int? kopecks) => kopecks == null ? null : new() { ["value"] = kopecks, ["currency"] = "RUB" };
 
     private static JsonObject Error(string code) => new() { ["code"] = code };
 

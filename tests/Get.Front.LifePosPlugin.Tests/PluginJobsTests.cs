@@ -102,20 +102,22 @@ public class PluginJobsTests
         Assert.Contains("Доставка была удалена в системе LifePos, так она закрыта в iiko front без оплаты в LifePos", shop.Front.Messages);
     }
 
-    [Fact]
-    public void PaidDeliverySetBackToNew_SendsARefundWithTheCashAndCardSums()
+    [Theory]
+    [InlineData(50000, 46000)]
+    [InlineData(null, 96000)] // paid by card only: LifePOS gives no cash sum
+    public void PaidDeliverySetBackToNew_SendsARefundWithTheCashAndCardSums(int? cashKopecks, int cardKopecks)
     {
         using var shop = new Shop();
         shop.Start();
         var order = shop.SendPizzas();
-        shop.LifePos.PaySale(order.Id.ToString(), 50000, 46000);
+        shop.LifePos.PaySale(order.Id.ToString(), cashKopecks, cardKopecks);
         Assert.True(shop.WaitForPaidCheck(order));
 
         shop.Front.SetDeliveryStatus(order, DeliveryStatus.New);
 
         var refund = Assert.Single(shop.LifePos.Refunds);
         Assert.Equal(order.Id.ToString(), (string)refund["sale"]);
-        Assert.Equal((50000m, 46000m, 96000m), (Shop.Kopecks(refund["sum_by_cash"]), Shop.Kopecks(refund["sum_by_card"]), Shop.Kopecks(refund["total_sum"])));
+        Assert.Equal((cashKopecks ?? 0m, cardKopecks, 96000m), (Shop.Kopecks(refund["sum_by_cash"]), Shop.Kopecks(refund["sum_by_card"]), Shop.Kopecks(refund["total_sum"])));
         Assert.Contains(shop.Front.Messages, m => m.StartsWith("Возврат"));
     }
 

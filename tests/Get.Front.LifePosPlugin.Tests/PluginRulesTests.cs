@@ -1,6 +1,10 @@
+using System;
+using System.IO;
 using System.Linq;
+using Newtonsoft.Json;
 using Resto.Front.Api.Data.Assortment;
 using Resto.Front.Api.Data.Delivery;
+using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Data.Security;
 using Xunit;
@@ -12,7 +16,7 @@ namespace Get.Front.LifePosPlugin.Tests;
 public class PluginRulesTests
 {
     [Fact]
-    public void Sale_UnitesRepeatedProducts_AndTakesOffWhatIsAlreadyPaidPositionByPosition()
+    public void Sale_UnitesRepeatedProducts_AndTakesOffWhatIsAlreadyPaidPositionByPosition_WhichThePaymentDoesNotAddAgain()
     {
         using var shop = new Shop();
         shop.Start();
@@ -26,6 +30,38 @@ public class PluginRulesTests
         var positions = sale["positions"].AsArray()
             .Select(p => ((string)p["name"], (double)p["quantity"], Shop.Kopecks(p["total_sum"]), Shop.Kopecks(p["sale_price"])));
         Assert.Equal(new[] { ("Маргарита", 2.0, 0m, 0m), ("Кола", 1.0, 6000m, 6000m) }, positions);
+
+        shop.LifePos.PaySale(order.Id.ToString(), 6000, 0);
+
+        Assert.True(Shop.WaitFor(() => order.IsPaid));
+        Assert.Equal("Карта 1000, Наличные 60", string.Join(", ", order.Payments.Select(p => $"{p.Type.Name} {p.Sum}")));
+    }
+
+    private class CompoundItem : IOrderItem
+    {
+        public bool Deleted => false;
+    }
+
+    [Fact]
+    public void Delivery_WithANonProductItem_IsSentWithItsProducts()
+    {
+        using var shop = new Shop();
+        shop.Start();
+
+        var order = shop.Order(shop.Courier, new CompoundItem(), Shop.Item(shop.Cola));
+        shop.Front.SetDeliveryStatus(order, DeliveryStatus.OnWay);
+
+        Assert.Equal("Кола", (string)Assert.Single(shop.Sale(order)["positions"].AsArray())["name"]);
+    }
+
+    [Fact]
+    public void Account_SavedAfterAnUnconfiguredStart_SignsInForTheNextSend()
+    {
+        using var shop = new Shop(configured: false);
+        shop.Start();
+        File.WriteAllText(shop.AutorizationFile, JsonConvert.SerializeObject(new AutorizationDataDTO { Phone = Shop.Phone, Password = Shop.Password }));
+
+        Assert.NotNull(shop.Sale(shop.SendPizzas()));
     }
 
     [Fact]
@@ -119,8 +155,9 @@ public class PluginRulesTests
     [InlineData(true, true, 50000, 40000, "Наличные б/ч 560, Карта б/ч 400")]
     [InlineData(true, false, 50000, 40000, "Наличные б/ч 500, Карта б/ч 460")]
     [InlineData(true, true, 0, 96000, "Карта б/ч 960")]
+    [InlineData(false, true, null, 90000, "Карта 960")] // no cash sum from LifePOS
     public void Payment_TakesFiscalTypesForPaidAndNonFiscalForClosed_AndSettlesTheDifferenceByPayExtraInCash(
-        bool closed, bool payExtraInCash, int cashKopecks, int cardKopecks, string payments)
+        bool closed, bool payExtraInCash, int? cashKopecks, int cardKopecks, string payments)
     {
         using var shop = new Shop();
         Properties.Settings.Default.PayExtraInCash = payExtraInCash;
@@ -131,6 +168,22 @@ public class PluginRulesTests
 
         Assert.True(Shop.WaitFor(() => order.IsPaid));
         Assert.Equal(payments, string.Join(", ", order.Payments.Select(p => $"{p.Type.Name} {p.Sum}")));
+    }
+
+    [Fact]
+    public void PaidCheck_ThatFails_IsLogged_AndTheNextCheckPaysOnceTheSettingIsRight()
+    {
+        using var shop = new Shop();
+        Properties.Settings.Default.FiscalCardPaymentTypeId = Guid.NewGuid().ToString(); // a type the front lacks
+        shop.Start();
+        var order = shop.SendPizzas();
+
+        shop.LifePos.PaySale(order.Id.ToString(), 96000, 0);
+
+        Assert.True(Shop.WaitFor(() => shop.Front.Log.Lines.Any(l => l.StartsWith("ERROR Get error in CheckOrderForPaid"))));
+        Assert.False(order.IsPaid);
+        Properties.Settings.Default.FiscalCardPaymentTypeId = shop.FiscalCard.Id.ToString();
+        Assert.True(Shop.WaitFor(() => order.IsPaid));
     }
 
     [Fact]

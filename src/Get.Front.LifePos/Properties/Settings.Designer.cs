@@ -120,5 +120,17 @@ namespace Get.Front.LifePosPlugin.Properties {
                 this["PayExtraInCash"] = value;
             }
         }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<PIN>")]
+        public string UserPin {
+            get {
+                return ((string)(this["UserPin"]));
+            }
+            set {
+                this["UserPin"] = value;
+            }
+        }
     }
 }

@@ -44,7 +44,7 @@ namespace Get.Front.LifePosPlugin.Api
 
         public static ApiClient Instance
         {
-            get => _instance ?? (_instance = new ApiClient());
+            get => string.IsNullOrEmpty(_instance?._httpClient.DefaultRequestHeaders.Authorization?.Parameter) ? _instance = new ApiClient() : _instance;
 
             set { _instance = value; }
         }
@@ -89,7 +89,7 @@ namespace Get.Front.LifePosPlugin.Api
                 PluginContext.Log.Error(ex.Message);
             }
 
-            PluginContext.Log.Info(token != null ? "Token has been received!" : "Token has not been received!");
+            PluginContext.Log.Info(!string.IsNullOrEmpty(token) ? "Token has been received!" : "Token has not been received!");
             return token;
         }
 
