@@ -1,7 +1,5 @@
 using System;
-using System.IO;
 using System.Linq;
-using Newtonsoft.Json;
 using Resto.Front.Api.Data.Assortment;
 using Resto.Front.Api.Data.Delivery;
 using Resto.Front.Api.Data.Orders;
@@ -34,7 +32,7 @@ public class PluginRulesTests
         shop.LifePos.PaySale(order.Id.ToString(), 6000, 0);
 
         Assert.True(Shop.WaitFor(() => order.IsPaid));
-        Assert.Equal("Карта 1000, Наличные 60", string.Join(", ", order.Payments.Select(p => $"{p.Type.Name} {p.Sum}")));
+        Assert.Equal("Карта 1000, Наличные 60", Shop.Payments(order));
     }
 
     private class CompoundItem : IOrderItem
@@ -59,7 +57,7 @@ public class PluginRulesTests
     {
         using var shop = new Shop(configured: false);
         shop.Start();
-        File.WriteAllText(shop.AutorizationFile, JsonConvert.SerializeObject(new AutorizationDataDTO { Phone = Shop.Phone, Password = Shop.Password }));
+        shop.SaveAccount();
 
         Assert.NotNull(shop.Sale(shop.SendPizzas()));
     }
@@ -167,7 +165,7 @@ public class PluginRulesTests
         shop.LifePos.PaySale(order.Id.ToString(), cashKopecks, cardKopecks, closed);
 
         Assert.True(Shop.WaitFor(() => order.IsPaid));
-        Assert.Equal(payments, string.Join(", ", order.Payments.Select(p => $"{p.Type.Name} {p.Sum}")));
+        Assert.Equal(payments, Shop.Payments(order));
     }
 
     [Fact]

@@ -68,8 +68,12 @@ public sealed class Shop : IDisposable
         ApiClient.Instance = null;
 
         if (configured)
-            File.WriteAllText(AutorizationFile, JsonConvert.SerializeObject(new AutorizationDataDTO { Phone = Phone, Password = Password }));
+            SaveAccount();
     }
+
+    // The account, saved as the settings dialog saves it.
+    public void SaveAccount() =>
+        File.WriteAllText(AutorizationFile, JsonConvert.SerializeObject(new AutorizationDataDTO { Phone = Phone, Password = Password }));
 
     public string AutorizationFile => Path.Combine(DataFolder, "AutorizationData.json");
 
@@ -115,6 +119,8 @@ public sealed class Shop : IDisposable
     }
 
     public static decimal Kopecks(JsonNode sum) => (decimal)sum["value"];
+
+    public static string Payments(DeliveryOrder order) => string.Join(", ", order.Payments.Select(p => $"{p.Type.Name} {p.Sum}"));
 
     public void Dispose()
     {
