@@ -96,22 +96,22 @@ namespace Get.Front.LifePosPlugin
         private List<PositionItem> CheckAndUniteRepeatingPositions(List<PositionItem> positionItems)
         {
             var resultList = new List<PositionItem>();
-            foreach (var item in positionItems.GroupBy(p => p.Guid))
+            foreach (var positionGroup in positionItems.GroupBy(p => p.Guid))
             {
                 var position = new PositionItem
                 {
-                    Category = item.First().Category,
-                    Guid = item.First().Guid,
-                    MadeIn = item.First().MadeIn,
-                    Name = item.First().Name,
-                    SettlementSubject = item.First().SettlementSubject,
-                    Tax = item.First().Tax,
-                    Uom = item.First().Uom
+                    Category = positionGroup.First().Category,
+                    Guid = positionGroup.First().Guid,
+                    MadeIn = positionGroup.First().MadeIn,
+                    Name = positionGroup.First().Name,
+                    SettlementSubject = positionGroup.First().SettlementSubject,
+                    Tax = positionGroup.First().Tax,
+                    Uom = positionGroup.First().Uom
                 };
                 double quantity = 0;
                 var totalItemSalePrice = 0;
                 var totalItemSum = 0;
-                foreach (var singleInstance in item)
+                foreach (var singleInstance in positionGroup)
                 {
                     quantity += singleInstance.Quantity;
                     totalItemSalePrice += singleInstance.SalePrice.Value;
@@ -133,15 +133,15 @@ namespace Get.Front.LifePosPlugin
             {
                 if (_paidDeliveryOrdersCache.Contains(deliveryOrder.Number.ToString()))
                     return;
-                if (_sentDeliveryOrdersCache.TryGetById(deliveryOrder.Id.ToString(), out var systemsOrder))
+                if (_sentDeliveryOrdersCache.TryGetById(deliveryOrder.Id.ToString(), out var sentCourierId))
                 {
-                    if (deliveryOrder.Courier.Id.ToString() == systemsOrder)
+                    if (deliveryOrder.Courier.Id.ToString() == sentCourierId)
                         return;
-                    var currentOutlet = GetOrCreateDeliveryCourier(deliveryOrder.Courier);
-                    if (currentOutlet == null)
+                    var newCourier = GetOrCreateDeliveryCourier(deliveryOrder.Courier);
+                    if (newCourier == null)
                     {
-                        var isCourierChanged = ApiClient.Instance.DeleteSale(deliveryOrder.Id.ToString()).Result;
-                        if (isCourierChanged)
+                        var isSaleDeleted = ApiClient.Instance.DeleteSale(deliveryOrder.Id.ToString()).Result;
+                        if (isSaleDeleted)
                             PluginContext.Operations.AddNotificationMessage("Заказ был удален из системы LifePOS, так как не удалось получить или создать курьера. Обратитесь в службу технической поддержки, если уверены в правильности введенных данных курьера!", "LifePOS");
                         _sentDeliveryOrdersCache.Delete(deliveryOrder.Id.ToString());
                         return;
@@ -153,12 +153,12 @@ namespace Get.Front.LifePosPlugin
                             {
                                 Op = "replace",
                                 Path = "/opened_by/guid",
-                                Value = currentOutlet.Guid
+                                Value = newCourier.Guid
                             }
                         };
-                    var isOrderChange = ApiClient.Instance.ChangeSaleCourier(deliveryOrder.Id.ToString(), patchRequestBody)
+                    var isCourierChanged = ApiClient.Instance.ChangeSaleCourier(deliveryOrder.Id.ToString(), patchRequestBody)
                         .Result;
-                    if (isOrderChange)
+                    if (isCourierChanged)
                     {
                         PluginContext.Operations.AddNotificationMessage("Курьер был успешно изменен в системе LifePOS!", "LifePOS");
                         _sentDeliveryOrdersCache.AddOrUpdate(deliveryOrder.Id.ToString(), deliveryOrder.Courier.Id.ToString());
@@ -170,7 +170,7 @@ namespace Get.Front.LifePosPlugin
                 var allSales = ApiClient.Instance.GetAllSales();
                 PluginContext.Log.Info($"Current delivery guid: {deliveryOrder.Id}, number:{deliveryOrder.Number}");
                 if (allSales != null && allSales.Any(i => i.Guid == deliveryOrder.Id.ToString())) return;
-                var localOrders = new List<PositionItem>();
+                var orderPositions = new List<PositionItem>();
                 foreach (var orderItem in deliveryOrder.Items.Where(i => !i.Deleted))
                 {
                     var item = orderItem as IOrderProductItem; // Если это блюдо
@@ -215,10 +215,10 @@ namespace Get.Front.LifePosPlugin
                         Uom = nomenclatureItem.Uom
                     };
 
-                    localOrders.Add(requestPosition);
+                    orderPositions.Add(requestPosition);
                 }
 
-                var checkedPositions = CheckAndUniteRepeatingPositions(localOrders);
+                var checkedPositions = CheckAndUniteRepeatingPositions(orderPositions);
 
                 var courier = GetOrCreateDeliveryCourier(deliveryOrder.Courier);
                 var outletGuid = GetOrCreateOutletItem().Guid;
