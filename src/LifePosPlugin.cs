@@ -370,26 +370,26 @@ namespace Get.Front.LifePosPlugin
                 if (deliveryOrder.DeliveryStatus != DeliveryStatus.Closed &&
                     deliveryOrder.DeliveryStatus != DeliveryStatus.Cancelled)
                 {
-                    var orderFromIikoApi = ApiClient.Instance.GetSalePaymentItems(orderGuid).Result;
-                    var fiscalCardSum = orderFromIikoApi.SumByCard?.Value / salePriceMultiplyer;
-                    var fiscalCashSum = orderFromIikoApi.SumByCash?.Value / salePriceMultiplyer;
+                    var salePayments = ApiClient.Instance.GetSalePaymentItems(orderGuid).Result;
+                    var cardSum = salePayments.SumByCard?.Value / salePriceMultiplyer;
+                    var cashSum = salePayments.SumByCash?.Value / salePriceMultiplyer;
                     var authorizationCredential = PluginContext.Operations.AuthenticateByPin(Settings.Default.UserPin);
                     var editSession = PluginContext.Operations.CreateEditSession();
                     if (!isClosed)
                     {
-                        if (fiscalCashSum is > 0)
+                        if (cashSum is > 0)
                         {
                             PluginContext.Log.Info(
-                                $"Added fiscal cash payment {fiscalCashPaymentFromIiko.Name} sum {fiscalCashSum.Value}!");
-                            editSession.AddPaymentItem(fiscalCashSum.Value, default, fiscalCashPaymentFromIiko,
+                                $"Added fiscal cash payment {fiscalCashPaymentFromIiko.Name} sum {cashSum.Value}!");
+                            editSession.AddPaymentItem(cashSum.Value, default, fiscalCashPaymentFromIiko,
                                 deliveryOrder);
                         }
 
-                        if (fiscalCardSum is > 0)
+                        if (cardSum is > 0)
                         {
                             PluginContext.Log.Info(
-                                $"Added fiscal card payment {fiscalCardPaymentFromIiko.Name} sum {fiscalCardSum.Value}!");
-                            editSession.AddPaymentItem(fiscalCardSum.Value, default, fiscalCardPaymentFromIiko,
+                                $"Added fiscal card payment {fiscalCardPaymentFromIiko.Name} sum {cardSum.Value}!");
+                            editSession.AddPaymentItem(cardSum.Value, default, fiscalCardPaymentFromIiko,
                                 deliveryOrder);
                         }
 
@@ -400,33 +400,33 @@ namespace Get.Front.LifePosPlugin
                         var updatedEditSession = PluginContext.Operations.CreateEditSession();
                         var currentDeliverySum = updatedOrder.ResultSum;
                         PluginContext.Log.Info($"currentDeliverySum {currentDeliverySum}!");
-                        var totalSumFromApi = Convert.ToDecimal(orderFromIikoApi.TotalSum.Value) / 100;
+                        var totalSumFromApi = Convert.ToDecimal(salePayments.TotalSum.Value) / salePriceMultiplyer;
                         PluginContext.Log.Info($"totalSumFromApi {totalSumFromApi}!");
                         if (currentDeliverySum != updatedOrder.Payments.Sum(p => p.Sum))
                         {
                             var sumToBePaid = currentDeliverySum - updatedOrder.Payments.Sum(p => p.Sum);
                             PluginContext.Log.Info($"sumToBePaid {sumToBePaid}!");
-                            if (fiscalCardSum > 0 && fiscalCashSum > 0)
+                            if (cardSum > 0 && cashSum > 0)
                             {
-                                if (Settings.Default.PayExtraInCash && fiscalCashSum.Value > 0)
+                                if (Settings.Default.PayExtraInCash && cashSum.Value > 0)
                                 {
-                                    updatedEditSession.ChangePaymentItemSum(fiscalCashSum.Value + sumToBePaid, default, default,
+                                    updatedEditSession.ChangePaymentItemSum(cashSum.Value + sumToBePaid, default, default,
                                         updatedOrder.Payments.First(p => p.Type.Id == fiscalCashPaymentFromIiko.Id), updatedOrder);
                                 }
                                 else
                                 {
-                                    updatedEditSession.ChangePaymentItemSum(fiscalCardSum.Value + sumToBePaid, default, default,
+                                    updatedEditSession.ChangePaymentItemSum(cardSum.Value + sumToBePaid, default, default,
                                         updatedOrder.Payments.First(p => p.Type.Id == fiscalCardPaymentFromIiko.Id), updatedOrder);
                                 }
                             }
-                            else if (fiscalCashSum > 0)
+                            else if (cashSum > 0)
                             {
-                                updatedEditSession.ChangePaymentItemSum(fiscalCashSum.Value + sumToBePaid, default, default,
+                                updatedEditSession.ChangePaymentItemSum(cashSum.Value + sumToBePaid, default, default,
                                     updatedOrder.Payments.FirstOrDefault(p => p.Type.Id == fiscalCashPaymentFromIiko.Id), updatedOrder);
                             }
                             else
                             {
-                                updatedEditSession.ChangePaymentItemSum(fiscalCardSum.Value + sumToBePaid, default, default,
+                                updatedEditSession.ChangePaymentItemSum(cardSum.Value + sumToBePaid, default, default,
                                     updatedOrder.Payments.First(p => p.Type.Id == fiscalCardPaymentFromIiko.Id), updatedOrder);
                             }
                         }
@@ -437,19 +437,19 @@ namespace Get.Front.LifePosPlugin
                     }
                     else
                     {
-                        if (fiscalCashSum is > 0)
+                        if (cashSum is > 0)
                         {
                             PluginContext.Log.Info(
-                                $"Added non fiscal cash payment {nonFiscalCashPaymentFromIiko.Name} sum {fiscalCashSum.Value}!");
-                            editSession.AddPaymentItem(fiscalCashSum.Value, default, nonFiscalCashPaymentFromIiko,
+                                $"Added non fiscal cash payment {nonFiscalCashPaymentFromIiko.Name} sum {cashSum.Value}!");
+                            editSession.AddPaymentItem(cashSum.Value, default, nonFiscalCashPaymentFromIiko,
                                 deliveryOrder);
                         }
 
-                        if (fiscalCardSum is > 0)
+                        if (cardSum is > 0)
                         {
                             PluginContext.Log.Info(
-                                $"Added non fiscal card payment {nonFiscalCardPaymentFromIiko.Name} sum {fiscalCardSum.Value}!");
-                            editSession.AddPaymentItem(fiscalCardSum.Value, default, nonFiscalCardPaymentFromIiko,
+                                $"Added non fiscal card payment {nonFiscalCardPaymentFromIiko.Name} sum {cardSum.Value}!");
+                            editSession.AddPaymentItem(cardSum.Value, default, nonFiscalCardPaymentFromIiko,
                                 deliveryOrder);
                         }
 
@@ -460,33 +460,33 @@ namespace Get.Front.LifePosPlugin
                         var updatedEditSession = PluginContext.Operations.CreateEditSession();
                         var currentDeliverySum = updatedOrder.ResultSum;
                         PluginContext.Log.Info($"currentDeliverySum {currentDeliverySum}!");
-                        var totalSumFromApi = Convert.ToDecimal(orderFromIikoApi.TotalSum.Value) / 100;
+                        var totalSumFromApi = Convert.ToDecimal(salePayments.TotalSum.Value) / salePriceMultiplyer;
                         PluginContext.Log.Info($"totalSumFromApi {totalSumFromApi}!");
                         if (currentDeliverySum != updatedOrder.Payments.Sum(p => p.Sum))
                         {
                             var sumToBePaid = currentDeliverySum - updatedOrder.Payments.Sum(p => p.Sum);
                             PluginContext.Log.Info($"sumToBePaid {sumToBePaid}!");
-                            if (fiscalCardSum > 0 && fiscalCashSum > 0)
+                            if (cardSum > 0 && cashSum > 0)
                             {
-                                if (Settings.Default.PayExtraInCash && fiscalCashSum.Value > 0)
+                                if (Settings.Default.PayExtraInCash && cashSum.Value > 0)
                                 {
-                                    updatedEditSession.ChangePaymentItemSum(fiscalCashSum.Value + sumToBePaid, default, default,
+                                    updatedEditSession.ChangePaymentItemSum(cashSum.Value + sumToBePaid, default, default,
                                         updatedOrder.Payments.First(p => p.Type.Id == nonFiscalCashPaymentFromIiko.Id), updatedOrder);
                                 }
                                 else
                                 {
-                                    updatedEditSession.ChangePaymentItemSum(fiscalCardSum.Value + sumToBePaid, default, default,
+                                    updatedEditSession.ChangePaymentItemSum(cardSum.Value + sumToBePaid, default, default,
                                         updatedOrder.Payments.First(p => p.Type.Id == nonFiscalCardPaymentFromIiko.Id), updatedOrder);
                                 }
                             }
-                            else if (fiscalCashSum > 0)
+                            else if (cashSum > 0)
                             {
-                                updatedEditSession.ChangePaymentItemSum(fiscalCashSum.Value + sumToBePaid, default, default,
+                                updatedEditSession.ChangePaymentItemSum(cashSum.Value + sumToBePaid, default, default,
                                     updatedOrder.Payments.FirstOrDefault(p => p.Type.Id == nonFiscalCashPaymentFromIiko.Id), updatedOrder);
                             }
                             else
                             {
-                                updatedEditSession.ChangePaymentItemSum(fiscalCardSum.Value + sumToBePaid, default, default,
+                                updatedEditSession.ChangePaymentItemSum(cardSum.Value + sumToBePaid, default, default,
                                     updatedOrder.Payments.First(p => p.Type.Id == nonFiscalCardPaymentFromIiko.Id), updatedOrder);
                             }
                         }
@@ -501,7 +501,7 @@ namespace Get.Front.LifePosPlugin
                     _sentDeliveryOrdersCache.Delete(orderGuid);
                     _paidDeliveryOrdersCache.AddOrUpdate(
                         deliveryOrder.Number.ToString(),
-                        new DeliveryPaymentsCache(orderGuid, JsonConvert.SerializeObject(orderFromIikoApi)));
+                        new DeliveryPaymentsCache(orderGuid, JsonConvert.SerializeObject(salePayments)));
                     PluginContext.Log.Info(
                         $"Order {deliveryOrder.Id} with number {deliveryOrder.Number} was added in PaidDeliveryOrder cache!");
                     PluginContext.Log.Info(
