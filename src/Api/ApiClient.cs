@@ -105,13 +105,13 @@ namespace Get.Front.LifePosPlugin.Api
 
                 do
                 {
-                    result = JsonConvert.DeserializeObject<OutletItems>(GetItemsRecursive($"v5/orgs/{_organizationId}/outlets", pageToken, nameof(GetOutlets)).Result);
+                    result = JsonConvert.DeserializeObject<OutletItems>(GetItemsPage($"v5/orgs/{_organizationId}/outlets", pageToken, nameof(GetOutlets)).Result);
                     pageToken = result.PageToken;
                     outLets.AddRange(result.Items);
                 } while (pageToken != null);
 
-                foreach (var employe in outLets)
-                    PluginContext.Log.Info($"Get outlet {SerializeObject(employe)}!");
+                foreach (var outlet in outLets)
+                    PluginContext.Log.Info($"Get outlet {SerializeObject(outlet)}!");
 
                 return outLets;
             }
@@ -166,7 +166,7 @@ namespace Get.Front.LifePosPlugin.Api
 
                 do
                 {
-                    result = JsonConvert.DeserializeObject<EmploeeItems>(GetItemsRecursive($"v5/orgs/{_organizationId}/employees", pageToken, nameof(GetEmployees)).Result);
+                    result = JsonConvert.DeserializeObject<EmploeeItems>(GetItemsPage($"v5/orgs/{_organizationId}/employees", pageToken, nameof(GetEmployees)).Result);
                     pageToken = result.PageToken;
                     emploes.AddRange(result.Items);
                 } while (pageToken != null);
@@ -256,7 +256,7 @@ namespace Get.Front.LifePosPlugin.Api
 
                 do
                 {
-                    result = JsonConvert.DeserializeObject<WorkplaceItems>(GetItemsRecursive($"v5/orgs/{_organizationId}/workplaces", pageToken, nameof(GetWorkplaces)).Result);
+                    result = JsonConvert.DeserializeObject<WorkplaceItems>(GetItemsPage($"v5/orgs/{_organizationId}/workplaces", pageToken, nameof(GetWorkplaces)).Result);
                     pageToken = result.PageToken;
                     workplaces.AddRange(result.Items);
                 } while (pageToken != null);
@@ -385,10 +385,10 @@ namespace Get.Front.LifePosPlugin.Api
                     {
                         if (UnarchiveItem(nomenclatureItem.Guid, "goods").Result)
                         {
-                            var newEmploySerchResponse = _httpClient.GetAsync($"v5/orgs/{_organizationId}/goods/{nomenclatureItem.Guid}").Result;
-                            if (newEmploySerchResponse.IsSuccessStatusCode)
+                            var newNomenclatureSearchResponse = _httpClient.GetAsync($"v5/orgs/{_organizationId}/goods/{nomenclatureItem.Guid}").Result;
+                            if (newNomenclatureSearchResponse.IsSuccessStatusCode)
                             {
-                                var resContent = newEmploySerchResponse.Content.ReadAsStringAsync().Result;
+                                var resContent = newNomenclatureSearchResponse.Content.ReadAsStringAsync().Result;
                                 var nomenclatureRes = JsonConvert.DeserializeObject<NomenclatureItem>(resContent);
                                 return nomenclatureRes;
                             }
@@ -455,7 +455,7 @@ namespace Get.Front.LifePosPlugin.Api
 
                 do
                 {
-                    result = JsonConvert.DeserializeObject<NomenclatureItems>(GetItemsRecursive($"v5/orgs/{_organizationId}/goods", pageToken, nameof(GetNomenclature)).Result);
+                    result = JsonConvert.DeserializeObject<NomenclatureItems>(GetItemsPage($"v5/orgs/{_organizationId}/goods", pageToken, nameof(GetNomenclature)).Result);
                     pageToken = result.PageToken;
                     nomenclatures.AddRange(result.Items);
                 } while (pageToken != null);
@@ -484,7 +484,7 @@ namespace Get.Front.LifePosPlugin.Api
 
                 do
                 {
-                    result = JsonConvert.DeserializeObject<UomItems>(GetItemsRecursive($"v5/orgs/{_organizationId}/uoms", pageToken, nameof(GetUoms)).Result);
+                    result = JsonConvert.DeserializeObject<UomItems>(GetItemsPage($"v5/orgs/{_organizationId}/uoms", pageToken, nameof(GetUoms)).Result);
                     pageToken = result.PageToken;
                     uOms.AddRange(result.Items);
                 } while (pageToken != null);
@@ -564,7 +564,7 @@ namespace Get.Front.LifePosPlugin.Api
 
                 do
                 {
-                    result = JsonConvert.DeserializeObject<CategorieItems>(GetItemsRecursive($"/v5/orgs/{_organizationId}/goods-categories", pageToken, nameof(GetCategories)).Result);
+                    result = JsonConvert.DeserializeObject<CategorieItems>(GetItemsPage($"/v5/orgs/{_organizationId}/goods-categories", pageToken, nameof(GetCategories)).Result);
                     pageToken = result.PageToken;
                     categories.AddRange(result.Items);
                 } while (pageToken != null);
@@ -593,9 +593,9 @@ namespace Get.Front.LifePosPlugin.Api
                 var result = await response.Content.ReadAsStringAsync();
                 if (response.IsSuccessStatusCode)
                 {
-                    var nomenclatureRes = JsonConvert.DeserializeObject<ItemDTO>(result);
+                    var categoryRes = JsonConvert.DeserializeObject<ItemDTO>(result);
                     PluginContext.Log.Info("Nomenclature item was added!");
-                    return nomenclatureRes;
+                    return categoryRes;
                 }
                 else
                 {
@@ -604,12 +604,12 @@ namespace Get.Front.LifePosPlugin.Api
                     {
                         if (UnarchiveItem(categorie.Guid, "goods-categories").Result)
                         {
-                            var newEmploySerchResponse = _httpClient.GetAsync($"v5/orgs/{_organizationId}/goods-categories/{categorie.Guid}").Result;
-                            if (newEmploySerchResponse.IsSuccessStatusCode)
+                            var newCategorySearchResponse = _httpClient.GetAsync($"v5/orgs/{_organizationId}/goods-categories/{categorie.Guid}").Result;
+                            if (newCategorySearchResponse.IsSuccessStatusCode)
                             {
-                                var resContent = newEmploySerchResponse.Content.ReadAsStringAsync().Result;
-                                var nomenclatureRes = JsonConvert.DeserializeObject<ItemDTO>(resContent);
-                                return nomenclatureRes;
+                                var resContent = newCategorySearchResponse.Content.ReadAsStringAsync().Result;
+                                var categoryRes = JsonConvert.DeserializeObject<ItemDTO>(resContent);
+                                return categoryRes;
                             }
                         }
                     }
@@ -643,8 +643,7 @@ namespace Get.Front.LifePosPlugin.Api
                 var result = await response.Content.ReadAsStringAsync();
                 if (response.IsSuccessStatusCode)
                 {
-                    var res = response.Content.ReadAsStringAsync().Result;
-                    var postSalesRes = JsonConvert.DeserializeObject<SalesItemDTO>(res);
+                    var postSalesRes = JsonConvert.DeserializeObject<SalesItemDTO>(result);
                     PluginContext.Log.Info("Sales items was uploading!" + Environment.NewLine + SerializeObject(postSalesRes));
                     return postSalesRes;
                 }
@@ -732,10 +731,9 @@ namespace Get.Front.LifePosPlugin.Api
                 var result = await response.Content.ReadAsStringAsync();
                 if (response.IsSuccessStatusCode)
                 {
-                    var res = response.Content.ReadAsStringAsync().Result;
-                    var postSalesRes = JsonConvert.DeserializeObject<RefundSaleItemDTO>(res);
-                    PluginContext.Log.Info("Sales items was refund!" + Environment.NewLine + SerializeObject(postSalesRes));
-                    return postSalesRes;
+                    var postRefundRes = JsonConvert.DeserializeObject<RefundSaleItemDTO>(result);
+                    PluginContext.Log.Info("Sales items was refund!" + Environment.NewLine + SerializeObject(postRefundRes));
+                    return postRefundRes;
                 }
                 else
                     PluginContext.Log.Info($"Failed to add refund sales, because {response.ReasonPhrase}!+ " + Environment.NewLine + $" + {result} + " + Environment.NewLine + SerializeObject(deliveryToRefund));
@@ -763,7 +761,7 @@ namespace Get.Front.LifePosPlugin.Api
 
                 do
                 {
-                    result = JsonConvert.DeserializeObject<SaleItems>(GetItemsRecursive($"v5/orgs/{_organizationId}/deals/sales", pageToken + $"&selection=all", nameof(GetAllSales)).Result);
+                    result = JsonConvert.DeserializeObject<SaleItems>(GetItemsPage($"v5/orgs/{_organizationId}/deals/sales", pageToken + "&selection=all", nameof(GetAllSales)).Result);
                     pageToken = result.PageToken;
                     sales.AddRange(result.SalesItems);
                 } while (pageToken != null);
@@ -779,7 +777,7 @@ namespace Get.Front.LifePosPlugin.Api
         }
 
         // Операция постраничного получения элементов
-        private async Task<string> GetItemsRecursive(string endpoint, string pageToken = "", string funcName = "")
+        private async Task<string> GetItemsPage(string endpoint, string pageToken = "", string funcName = "")
         {
             try
             {
