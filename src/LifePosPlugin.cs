@@ -109,12 +109,10 @@ namespace Get.Front.LifePosPlugin
                     Uom = positionGroup.First().Uom
                 };
                 double quantity = 0;
-                var totalItemSalePrice = 0;
                 var totalItemSum = 0;
                 foreach (var singleInstance in positionGroup)
                 {
                     quantity += singleInstance.Quantity;
-                    totalItemSalePrice += singleInstance.SalePrice.Value;
                     totalItemSum += singleInstance.TotalSum.Value;
                 }
 
@@ -199,7 +197,7 @@ namespace Get.Front.LifePosPlugin
                         SalePrice = new DefaultPrice
                         {
                             Currency = "RUB",
-                            Value = Convert.ToInt32((item.ResultSum + (decimal)
+                            Value = Convert.ToInt32((item.ResultSum +
                                                         IikoObjectHelper.GetModifiersCost(item)) /
                                                     item.Amount *
                                                     100)
@@ -299,28 +297,27 @@ namespace Get.Front.LifePosPlugin
         private EmploeesItem GetOrCreateDeliveryCourier(IUser deliveryCourier)
         {
             var emploees = ApiClient.Instance.GetEmployees();
-            var currentEmploee = deliveryCourier;
-            PluginContext.Log.Info("Get current courier from iiko " + currentEmploee.Name);
-            if (emploees.Any(e => e.Guid == currentEmploee.Id.ToString()))
-                return emploees.First(e => e.Guid == currentEmploee.Id.ToString());
+            PluginContext.Log.Info("Get current courier from iiko " + deliveryCourier.Name);
+            if (emploees.Any(e => e.Guid == deliveryCourier.Id.ToString()))
+                return emploees.First(e => e.Guid == deliveryCourier.Id.ToString());
             PluginContext.Log.Info("Check valid courier phone number!");
-            if (!IikoObjectHelper.CheckValidCourierPhoneNumber(currentEmploee.CellPhone))
+            if (!IikoObjectHelper.CheckValidCourierPhoneNumber(deliveryCourier.CellPhone))
             {
                 PluginContext.Operations.AddErrorMessage(
-                    "Номер телефона курьера " + currentEmploee.Name + " " + currentEmploee.CellPhone +
+                    "Номер телефона курьера " + deliveryCourier.Name + " " + deliveryCourier.CellPhone +
                     " не прошел валидацию!Отправка заказа в LifePOS невозможна!", "LifePOS", TimeSpan.FromSeconds(7));
-                PluginContext.Log.Error("Номер телефона курьера " + currentEmploee.Name + " " +
-                                        currentEmploee.CellPhone +
+                PluginContext.Log.Error("Номер телефона курьера " + deliveryCourier.Name + " " +
+                                        deliveryCourier.CellPhone +
                                         " не прошел валидацию!");
                 return null;
             }
 
             PluginContext.Log.Info("Courier phone number valid, try to create new courier in LifePos!");
-            var courier = ApiClient.Instance.AddEmploee(currentEmploee).Result;
+            var courier = ApiClient.Instance.AddEmploee(deliveryCourier).Result;
 
             if (courier != null)
             {
-                GetOrCreateWorkplaseItem(currentEmploee);
+                GetOrCreateWorkplaseItem(deliveryCourier);
                 PluginContext.Log.Info("Create courier in LifePos sucssesfull " + courier.Name + " " + courier.Phone +
                                        "!");
             }
@@ -682,24 +679,24 @@ namespace Get.Front.LifePosPlugin
                 var deliveryOrderNumber = deliveryOrder.Number.ToString();
                 if (_paidDeliveryOrdersCache.TryGetById(deliveryOrderNumber, out var deliveryPaymentsCache))
                 {
-                    decimal? sumByCash =
+                    var sumByCash =
                         JsonConvert.DeserializeObject<SaleItem>(deliveryPaymentsCache.DeliveryPayments)?.SumByCash
                         ?.Value ?? 0;
-                    decimal? sumByCard =
+                    var sumByCard =
                         JsonConvert.DeserializeObject<SaleItem>(deliveryPaymentsCache.DeliveryPayments)?.SumByCard
                         ?.Value ?? 0;
-                    PluginContext.Log.Info($"Cash sum for refund {sumByCash.Value}");
-                    PluginContext.Log.Info($"Card sum for refund {sumByCard.Value}");
+                    PluginContext.Log.Info($"Cash sum for refund {sumByCash}");
+                    PluginContext.Log.Info($"Card sum for refund {sumByCard}");
                     var requestBody = new RefundSaleItemDTO
                     {
                         Guid = deliveryOrder.Id.ToString(),
                         ProcessedAt = DateTime.Now.AddHours(-3).ToString("yyyy-MM-ddTHH:mm:ssZ"),
-                        SumByCard = new SumByCard { Currency = "RUB", Value = sumByCard.Value <= 0 ? 0 : sumByCard.Value },
+                        SumByCard = new SumByCard { Currency = "RUB", Value = sumByCard <= 0 ? 0 : sumByCard },
                         SumByCash = new SumByCash
-                            { Currency = "RUB", Value = sumByCash.Value <= 0 ? 0 : sumByCash.Value },
+                            { Currency = "RUB", Value = sumByCash <= 0 ? 0 : sumByCash },
                         TotalSum = new TotalSum
                         {
-                            Currency = "RUB", Value = Convert.ToInt32(sumByCard.Value + sumByCash.Value)
+                            Currency = "RUB", Value = Convert.ToInt32(sumByCard + sumByCash)
                         }
                     };
                     PluginContext.Log.Info(JsonConvert.SerializeObject(requestBody));
