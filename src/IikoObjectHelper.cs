@@ -16,12 +16,12 @@ public class IikoObjectHelper
     {
         List<UomItem> uoms = ApiClient.Instance.GetUoms();
 
-        List<ItemDTO> reportCategories = ApiClient.Instance.GetCategories();
+        List<ItemDTO> categories = ApiClient.Instance.GetCategories();
         ItemDTO categorie;
 
-        if (reportCategories != null && reportCategories.Any(c => c.Guid == product.Category?.Id.ToString()))
+        if (categories != null && categories.Any(c => c.Guid == product.Category?.Id.ToString()))
         {
-            categorie = reportCategories.First(c => c.Guid == product.Category.Id.ToString());
+            categorie = categories.First(c => c.Guid == product.Category.Id.ToString());
         }
         else
         {

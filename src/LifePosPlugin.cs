@@ -79,7 +79,7 @@ namespace Get.Front.LifePosPlugin
                 }));
                 OrderCheckTimer.StartTimer(0, Settings.Default.PaidOrdersCheckTimeout * 1000);
 
-                GetPaymentsTypes();
+                LogPaymentTypes();
                 _globalNomenclatureItems = ApiClient.Instance.GetNomenclature();
                 if (!File.Exists(_dataPath))
                     PluginContext.Operations.AddErrorMessage("Плагин LifePOS запущен, но не настроен, пожалуйста, произведите настройку через меню дополнения!", "LifePOS");
@@ -586,7 +586,7 @@ namespace Get.Front.LifePosPlugin
             return null;
         }
 
-        private void GetPaymentsTypes()
+        private void LogPaymentTypes()
         {
             var cardPaymentTypes =
                 PluginContext.Operations.GetPaymentTypes().Where(p => p.Kind == PaymentTypeKind.Card);

@@ -100,20 +100,20 @@ namespace Get.Front.LifePosPlugin.Api
             try
             {
                 var result = new OutletItems();
-                var outLets = new List<OutletItem>();
+                var outlets = new List<OutletItem>();
                 var pageToken = string.Empty;
 
                 do
                 {
                     result = JsonConvert.DeserializeObject<OutletItems>(GetItemsPage($"v5/orgs/{_organizationId}/outlets", pageToken, nameof(GetOutlets)).Result);
                     pageToken = result.PageToken;
-                    outLets.AddRange(result.Items);
+                    outlets.AddRange(result.Items);
                 } while (pageToken != null);
 
-                foreach (var outlet in outLets)
+                foreach (var outlet in outlets)
                     PluginContext.Log.Info($"Get outlet {SerializeObject(outlet)}!");
 
-                return outLets;
+                return outlets;
             }
             catch (Exception ex)
             {
@@ -479,20 +479,20 @@ namespace Get.Front.LifePosPlugin.Api
             try
             {
                 var result = new UomItems();
-                var uOms = new List<UomItem>();
+                var uoms = new List<UomItem>();
                 var pageToken = string.Empty;
 
                 do
                 {
                     result = JsonConvert.DeserializeObject<UomItems>(GetItemsPage($"v5/orgs/{_organizationId}/uoms", pageToken, nameof(GetUoms)).Result);
                     pageToken = result.PageToken;
-                    uOms.AddRange(result.Items);
+                    uoms.AddRange(result.Items);
                 } while (pageToken != null);
 
-                foreach (var uom in uOms)
+                foreach (var uom in uoms)
                     PluginContext.Log.Info($"Get uom {SerializeObject(uom)}!");
 
-                return uOms;
+                return uoms;
             }
             catch (Exception ex)
             {
