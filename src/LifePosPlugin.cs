@@ -399,9 +399,9 @@ namespace Get.Front.LifePosPlugin
                         PluginContext.Log.Info($"currentDeliverySum {currentDeliverySum}!");
                         var totalSumFromApi = Convert.ToDecimal(salePayments.TotalSum.Value) / salePriceMultiplyer;
                         PluginContext.Log.Info($"totalSumFromApi {totalSumFromApi}!");
-                        if (currentDeliverySum != updatedOrder.Payments.Sum(p => p.Sum))
+                        var sumToBePaid = currentDeliverySum - updatedOrder.Payments.Sum(p => p.Sum);
+                        if (sumToBePaid != 0)
                         {
-                            var sumToBePaid = currentDeliverySum - updatedOrder.Payments.Sum(p => p.Sum);
                             PluginContext.Log.Info($"sumToBePaid {sumToBePaid}!");
                             if (cardSum > 0 && cashSum > 0)
                             {
@@ -459,9 +459,9 @@ namespace Get.Front.LifePosPlugin
                         PluginContext.Log.Info($"currentDeliverySum {currentDeliverySum}!");
                         var totalSumFromApi = Convert.ToDecimal(salePayments.TotalSum.Value) / salePriceMultiplyer;
                         PluginContext.Log.Info($"totalSumFromApi {totalSumFromApi}!");
-                        if (currentDeliverySum != updatedOrder.Payments.Sum(p => p.Sum))
+                        var sumToBePaid = currentDeliverySum - updatedOrder.Payments.Sum(p => p.Sum);
+                        if (sumToBePaid != 0)
                         {
-                            var sumToBePaid = currentDeliverySum - updatedOrder.Payments.Sum(p => p.Sum);
                             PluginContext.Log.Info($"sumToBePaid {sumToBePaid}!");
                             if (cardSum > 0 && cashSum > 0)
                             {
