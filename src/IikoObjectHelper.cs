@@ -121,7 +121,7 @@ public class IikoObjectHelper
             return false;
         }
 
-        const string pattern = @"((8|\+7)-?)?\(?\d{3,5}\)?-?\d{1}-?\d{1}-?\d{1}-?\d{1}-?\d{1}((-?\d{1})?-?\d{1})?";
+        const string pattern = @"^((8|\+7)-?)?\(?\d{3,5}\)?-?\d{1}-?\d{1}-?\d{1}-?\d{1}-?\d{1}((-?\d{1})?-?\d{1})?$";
         return Regex.Match(cellPhone, pattern).Success;
     }
 }

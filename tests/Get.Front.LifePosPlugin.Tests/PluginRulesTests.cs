@@ -83,6 +83,7 @@ public class PluginRulesTests
     [Theory]
     [InlineData("")]
     [InlineData("12-34")]
+    [InlineData("тел. 89001234567")]
     public void Courier_WithAnEmptyOrMalformedPhone_StopsTheSend(string phone)
     {
         using var shop = new Shop();
