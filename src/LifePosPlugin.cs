@@ -786,6 +786,9 @@ namespace Get.Front.LifePosPlugin
 
         public void Dispose()
         {
+            AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
+            TaskScheduler.UnobservedTaskException -= TaskScheduler_UnobservedTaskException;
+            OrderCheckTimer.StopTimer();
             _subscriptions.Dispose();
         }
     }

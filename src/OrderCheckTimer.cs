@@ -15,4 +15,9 @@ public static class OrderCheckTimer
     {
         _timer.Change(dueTime, period);
     }
+
+    public static void StopTimer()
+    {
+        _timer.Dispose();
+    }
 }

@@ -186,7 +186,7 @@ public class PluginRulesTests
     }
 
     [Fact]
-    public void Caches_ComeBackFromTheirFiles_WhenThePluginStartsAgain()
+    public void Caches_ComeBackFromTheirFiles_WhenThePluginStartsAgain_AndAStoppedPluginChecksNothing()
     {
         using var shop = new Shop();
         shop.Start();
@@ -195,9 +195,10 @@ public class PluginRulesTests
         Assert.True(shop.WaitForPaidCheck(paid));
         var sent = shop.SendPizzas();
         shop.Stop();
+        shop.LifePos.PaySale(sent.Id.ToString(), 96000, 0);
+        Assert.False(Shop.WaitFor(() => sent.IsPaid, 3));
 
         shop.Start();
-        shop.LifePos.PaySale(sent.Id.ToString(), 96000, 0);
         shop.Front.SetDeliveryStatus(paid, DeliveryStatus.New);
 
         Assert.True(Shop.WaitFor(() => sent.IsPaid));

@@ -79,12 +79,8 @@ public sealed class Shop : IDisposable
 
     public LifePosPlugin Start() => Plugin = new LifePosPlugin();
 
-    // Stops the plugin as the host would, and its paid-orders timer, which Dispose leaves running.
-    public void Stop()
-    {
-        OrderCheckTimer.StartTimer(Timeout.Infinite, Timeout.Infinite);
-        Plugin?.Dispose();
-    }
+    // Stops the plugin as the host would.
+    public void Stop() => Plugin?.Dispose();
 
     public DeliveryOrder Order(User courier, params IOrderItem[] items)
     {
